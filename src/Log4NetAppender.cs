@@ -307,8 +307,8 @@ namespace IM
                 else
                 {
                     // GetEntryAssembly returns null when called from unmanaged code, such as some
-                    // hosted processes, and ToString on null throws here.
-                    msg.ProcessingModuleName = System.Reflection.Assembly.GetEntryAssembly().ToString();
+                    // hosted processes, and the name is left empty then.
+                    msg.ProcessingModuleName = System.Reflection.Assembly.GetEntryAssembly()?.ToString();
                 }
                 if (!string.IsNullOrEmpty(m_processingModuleType))
                 {
@@ -318,10 +318,8 @@ namespace IM
                 {
                     msg.ProcessingModuleType = loggingEvent.LocationInformation.FullInfo;
                 }
-                // ASCII encoding replaces every non-ASCII character with '?', so accented or
-                // non-Latin text does not survive. MessageObject must be non-null, or ToString
-                // throws.
-                msg.Message = Encoding.ASCII.GetBytes(loggingEvent.MessageObject.ToString());
+                // MessageObject must be non-null, or ToString throws.
+                msg.Message = Encoding.UTF8.GetBytes(loggingEvent.MessageObject.ToString());
 
                 if (logInterface != null)
                 {
