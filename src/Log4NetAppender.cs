@@ -17,10 +17,11 @@ namespace IM
     internal static class AppGuid
     {
         /// <summary>
-        /// Empty marks the value as not yet generated. The check and assignment are not locked, so
-        /// two threads that race on first use can each see a different Guid.
+        /// Empty marks the value as not yet generated. The check and assignment run under syncRoot,
+        /// so threads that race on first use all see the same Guid.
         /// </summary>
         private static Guid appGuid = System.Guid.Empty;
+        private static readonly object syncRoot = new object();
         /// <summary>
         /// Guid used in Log4NetAppender when no ApplicationInterchangeId can be determined
         /// </summary>
@@ -28,11 +29,14 @@ namespace IM
         {
             get
             {
-                if (appGuid == System.Guid.Empty)
+                lock (syncRoot)
                 {
-                    appGuid = System.Guid.NewGuid();
+                    if (appGuid == System.Guid.Empty)
+                    {
+                        appGuid = System.Guid.NewGuid();
+                    }
+                    return appGuid;
                 }
-                return appGuid;
             }
         }
     }
@@ -318,21 +322,23 @@ namespace IM
                 {
                     msg.ProcessingModuleType = loggingEvent.LocationInformation.FullInfo;
                 }
-                // MessageObject must be non-null, or ToString throws.
-                msg.Message = Encoding.UTF8.GetBytes(loggingEvent.MessageObject.ToString());
+                // A null MessageObject, as when only an exception is logged, gives an empty message.
+                msg.Message = Encoding.UTF8.GetBytes($"{loggingEvent.MessageObject}");
 
                 if (logInterface != null)
                 {
-                    // Close runs only when LogEvent returns normally. An exception from the call
-                    // skips it and propagates out of the appender.
+                    // The channel and its factory close only when LogEvent returns normally. An
+                    // exception from the call skips that and propagates out of the appender.
                     logInterface.LogEvent(msg, msg.LogAgentId);
                     ((ICommunicationObject)logInterface).Close();
+                    channelFactory.Close();
                 }
 
                 if (logInterfaceOneWay != null)
                 {
                     logInterfaceOneWay.LogEvent(msg, msg.LogAgentId);
                     ((ICommunicationObject)logInterfaceOneWay).Close();
+                    channelFactoryOneWay.Close();
                 }
             }
             catch (Exception)

@@ -106,13 +106,15 @@ namespace IM.Tests
                 Exception error = new InvalidOperationException("broken");
                 log.Info("Grüße");
                 log.Error("second", error);
-                List<Event> received = service.Wait(2);
+                log.Error(null, error);
+                List<Event> received = service.Wait(3);
                 Assert.Equal("Grüße", Encoding.UTF8.GetString(received[0].Message));
                 Assert.Equal(Level.Info.Value, received[0].LogStatusId);
                 Assert.Equal("", received[0].LogText);
                 Assert.Equal("second", Encoding.UTF8.GetString(received[1].Message));
                 Assert.Equal(Level.Error.Value, received[1].LogStatusId);
                 Assert.Equal(error.ToString(), received[1].LogText);
+                Assert.Equal("", Encoding.UTF8.GetString(received[2].Message));
                 Assert.All(received, e => Assert.Equal("BasicHttpBinding_ILogApiService", e.EndPointName));
                 Assert.Equal(received[0].ApplicationInterchangeId, received[1].ApplicationInterchangeId);
                 Assert.NotEqual(received[0].LocalInterchangeId, received[1].LocalInterchangeId);
