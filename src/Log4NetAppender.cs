@@ -100,7 +100,7 @@ namespace IM
         /// Starts equal to IM_APPENDER_NAME; log4net may replace it through the Name setter when it
         /// reads the configuration.
         /// </summary>
-        private string name = "IM.IMAppender";
+        private string name = IM_APPENDER_NAME;
         private string m_originalMessageType;
         private int m_eventNumber;
         private string m_endPointName;
