@@ -133,7 +133,7 @@ namespace IM
         internal string ProcessingModuleType { get { return m_processingModuleType; } set { m_processingModuleType = value; } }
         internal string LogApiServiceURI { get { return m_logApiServiceURI; } set { m_logApiServiceURI = value; } }
         internal string AppInterchangeIDStr { get { return m_appInterchangeIDStr; } set { m_appInterchangeIDStr = value; } }
-        internal string LocInterChangeIDStr { get { return m_locInterchangeIDStr; } set { m_locInterchangeIDStr = value; } }
+        internal string LocInterchangeIDStr { get { return m_locInterchangeIDStr; } set { m_locInterchangeIDStr = value; } }
         internal string ServiceInstanceActivityIDStr { get { return m_serviceInstActivityIDStr; } set { m_serviceInstActivityIDStr = value; } }
         internal string ProcessingModuleName { get { return m_processingModuleName; } set { m_processingModuleName = value; } }
 

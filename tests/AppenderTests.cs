@@ -143,7 +143,7 @@ namespace IM.Tests
                 OriginalMessageType = "Order", EndPointName = "orders", EndPointUri = "queue://orders", LogStatusID = 7,
                 LogText = "text", ProcessingUser = "user", ProcessName = "process", ProcessingMachineName = "machine",
                 ProcessingModuleName = "module", ProcessingModuleType = "type", AppInterchangeIDStr = id.ToString(),
-                LocInterChangeIDStr = id.ToString(), ServiceInstanceActivityIDStr = id.ToString(), LogAgentID = 3, EventNumber = 5
+                LocInterchangeIDStr = id.ToString(), ServiceInstanceActivityIDStr = id.ToString(), LogAgentID = 3, EventNumber = 5
             };
             LoggingEvent entry = new LoggingEvent(typeof(AppenderTests), null, "test", Level.Info, "message", null);
             using (Service service = new Service())
